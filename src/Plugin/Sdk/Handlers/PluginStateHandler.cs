@@ -4,6 +4,7 @@ using System.Reactive.Disposables;
 using System.Text;
 using Plugin.Sdk.Attributes;
 using Plugin.Sdk.Extensions;
+using Plugin.Sdk.Interfaces;
 using Resto.Front.Api;
 using Serilog;
 
@@ -13,7 +14,7 @@ namespace Plugin.Sdk.Handlers
     /// Сохранение состояния плагина
     /// </summary>
     [Precreation]
-    public sealed class PluginStateHandler : IDisposable
+    public sealed class PluginStateHandler : IEventsHandler
     {
         /// <summary>
         /// Disposing this ends the screen-change subscription; the file is not removed.

@@ -21,5 +21,7 @@ namespace Plugin.Sdk.Interfaces
 		string ReleaseType { get; }
 
 		string ProjectName { get; }
+
+		string AppMetricaToken { get; }
 	}
 }

@@ -204,9 +204,8 @@ namespace Plugin.Sdk.Extensions.Builder
 					}
 					catch (Exception e)
 					{
-						// The message reads "user with PIN {Pin} not found". Resolving returns
-						// null here rather than throwing, so consumers must handle null
-						// credentials.
+						// The message reads "user with PIN {Pin} not found". Autofac refuses the
+						// null returned below, so resolving then throws DependencyResolutionException.
 						context.Resolve<ILogger>().Error(e, "Не найден пользователь с пином {Pin}.", pin);
 					}
 

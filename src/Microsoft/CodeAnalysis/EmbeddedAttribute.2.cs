@@ -1,9 +1,0 @@
-namespace Microsoft.CodeAnalysis
-{
-	/// <summary>
-	/// A marker attribute with no members.
-	/// </summary>
-	internal sealed class EmbeddedAttribute : global::System.Attribute
-	{
-	}
-}
