@@ -7,7 +7,7 @@ namespace Yandex.Metrica
 {
     public static class YandexMetricaFolder
     {
-        internal static string Current { get; private set; } = Environment.CurrentDirectory;
+        internal static string Current { get; private set; }
 
         public static void SetCurrent(string folder) => Current = folder;
     }

@@ -23,14 +23,14 @@ namespace Plugin.Sdk.Tests
     {
         private readonly TextWriter _console = Console.Out;
         private readonly StringWriter _output = new StringWriter();
+        protected readonly string DataDirectory = Directory.CreateTempSubdirectory("plugin-sdk-").FullName;
         protected readonly FrontHost Host;
         protected readonly CompositeDisposable Subscription = new CompositeDisposable();
 
         protected HostTest()
         {
             Console.SetOut(_output);
-            Host = new FrontHost(Directory.CreateTempSubdirectory("plugin-sdk-").FullName,
-                "Terminal 1", "Main hall", "Restaurant", "Company");
+            Host = new FrontHost(DataDirectory, "Terminal 1", "Main hall", "Restaurant", "Company");
             Host.AddUser("Cashier", TestConstants.CashierPin);
             Host.Start();
             TestConstants.Pin = TestConstants.CashierPin;
@@ -62,6 +62,7 @@ namespace Plugin.Sdk.Tests
         {
             Subscription.Dispose();
             Console.SetOut(_console);
+            Directory.Delete(DataDirectory, true);
         }
     }
 

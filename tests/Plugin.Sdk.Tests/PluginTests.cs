@@ -171,7 +171,7 @@ namespace Plugin.Sdk.Tests
         [Fact]
         public void Start_PrecreatesMarkedTypes_RunsThePlugin_ThenLogsTheStart()
         {
-            var directory = Directory.CreateTempSubdirectory("sample-plugin-").FullName;
+            var directory = Path.Combine(DataDirectory, "sample");
 
             typeof(SampleFrontPlugin).Assembly.EntryPoint!.Invoke(null, new object[] { new[] { directory } });
 
