@@ -28,7 +28,7 @@ namespace Plugin.Sdk.Tests
             logger.Fatal(exception, "f");
 
             var expected = string.Join(Environment.NewLine, "[INFO] [VERBOSE] v", "[INFO] [DEBUG] d", "[INFO] i 1",
-                "[WARN] w", "[ERROR] e", "[ERROR] x", exception.ToString(), "[WARN] y", "[ERROR] [FATAL] f", "");
+                "[WARN] w", "[ERROR] e", "[ERROR] x", exception.ToString(), "[WARN] y", "[ERROR] [FATAL] f", exception.ToString(), "");
             Assert.Equal(expected, Output);
         }
 

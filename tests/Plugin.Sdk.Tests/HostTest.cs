@@ -5,6 +5,7 @@ using System.Reactive.Disposables;
 using System.Reflection;
 using Autofac;
 using LazyCache;
+using Plugin.Sdk.Attributes;
 using Plugin.Sdk.Extensions.Builder;
 using Plugin.Sdk.Interfaces;
 using Plugin.Sdk.Services;
@@ -103,6 +104,7 @@ namespace Plugin.Sdk.Tests
         public string Name { get; set; } = "default";
     }
 
+    [Precreation]
     public class TestSettingsService : BaseConfigurationService<TestSettings>
     {
         public TestSettingsService(IPluginIntegrationService integrationService, IAppCache appCache, ILogger logger)

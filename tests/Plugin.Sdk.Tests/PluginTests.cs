@@ -7,6 +7,7 @@ using Autofac;
 using Autofac.Core;
 using Plugin.Sdk.Extensions;
 using Plugin.Sdk.Extensions.Builder;
+using Plugin.Sdk.Extensions.Container;
 using Plugin.Sdk.Handlers;
 using Plugin.Sdk.Interfaces;
 using Plugin.Sdk.Services;
@@ -183,6 +184,10 @@ namespace Plugin.Sdk.Tests
             Assert.Contains("<CurrentScreen>LockScreen</CurrentScreen>", File.ReadAllText(Path.Combine(directory, "configs", "plugin_state.xml")));
             Assert.Contains("<RunCount>1</RunCount>", File.ReadAllText(Path.Combine(directory, "configs", "SampleSettings.xml")));
             Assert.StartsWith("PLUGIN_STARTED {", File.ReadAllText(Path.Combine(directory, "data", "appmetrica_events.log")));
+
+            // A marked type registered only under its base is created too.
+            using var container = Compose(builder => builder.RegisterServices(TestAssembly)).CreateAllWithPrecreationAttribute();
+            Assert.Contains("An object of type \"TestSettingsService\" was pre-created automatically.", Output);
         }
 
         [Fact]

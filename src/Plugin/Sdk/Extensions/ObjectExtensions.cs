@@ -99,8 +99,7 @@ namespace Plugin.Sdk.Extensions
                 return false;
             }
 
-            // Negative indexes also count as valid, because only the upper bound is checked.
-            return (((Array)value)?.Length ?? index) > index;
+            return index >= 0 && (((Array)value)?.Length ?? index) > index;
         }
 
         /// <summary>
@@ -244,8 +243,7 @@ namespace Plugin.Sdk.Extensions
                 return 0;
             }
 
-            // A null percentValue throws NullReferenceException instead of returning 0.
-            var secondParseResult = decimal.TryParse(percentValue!.ToString(), out var percentParseValue);
+            var secondParseResult = decimal.TryParse(percentValue?.ToString(), out var percentParseValue);
             if (!secondParseResult)
             {
                 return 0;
@@ -263,7 +261,7 @@ namespace Plugin.Sdk.Extensions
                 return 0;
             }
 
-            var secondParseResult = decimal.TryParse(percentValue!.ToString(), out var percentParseValue);
+            var secondParseResult = decimal.TryParse(percentValue?.ToString(), out var percentParseValue);
             if (!secondParseResult)
             {
                 return 0;
@@ -282,7 +280,7 @@ namespace Plugin.Sdk.Extensions
                 return 0;
             }
 
-            var secondParseResult = decimal.TryParse(percentValue!.ToString(), out var percentParseValue);
+            var secondParseResult = decimal.TryParse(percentValue?.ToString(), out var percentParseValue);
             if (!secondParseResult)
             {
                 return 0;

@@ -24,7 +24,7 @@ namespace Plugin.Sdk.LogEventSinks
         {
             var renderMessage = logEvent.RenderMessage(_formatProvider);
 
-            // Only Error passes the exception along; Fatal and the other levels drop it and keep
+            // Only Error and Fatal pass the exception along; the other levels drop it and keep
             // just the text.
             if (logEvent.Level == LogEventLevel.Error && logEvent.Exception != null)
             {
@@ -51,7 +51,7 @@ namespace Plugin.Sdk.LogEventSinks
             }
             else if (logEvent.Level == LogEventLevel.Fatal)
             {
-                _log.Error("[FATAL] " + renderMessage);
+                _log.Error("[FATAL] " + renderMessage, logEvent.Exception);
             }
             else
             {

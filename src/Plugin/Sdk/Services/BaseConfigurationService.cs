@@ -44,12 +44,10 @@ namespace Plugin.Sdk.Services
             _logger = logger;
             _changed = new Subject<TConfig>();
 
-            // The expiry is an absolute moment fixed at construction, so entries added more than
-            // ten minutes after the service was built are already expired and every Get reloads
-            // from disk.
+            // Each entry expires ten minutes after it was added, then the next Get reloads from disk.
             _cacheEntryOptions = new MemoryCacheEntryOptions
             {
-                AbsoluteExpiration = DateTimeOffset.Now.AddMinutes(10)
+                AbsoluteExpirationRelativeToNow = TimeSpan.FromMinutes(10)
             };
         }
 
@@ -166,7 +164,7 @@ namespace Plugin.Sdk.Services
             }
             catch (Exception e)
             {
-                _logger.Information(e, "An error occurred while saving the config: {ErrorMessage}", e.Message);
+                _logger.Error(e, "An error occurred while saving the config: {ErrorMessage}", e.Message);
             }
         }
 

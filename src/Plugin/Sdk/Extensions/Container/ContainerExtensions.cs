@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 using System.Reactive.Disposables;
 using Autofac;
+using Autofac.Core;
 using Plugin.Sdk.Attributes;
 using Plugin.Sdk.Interfaces;
 using Serilog;
@@ -45,9 +46,9 @@ namespace Plugin.Sdk.Extensions.Container
             container
                 .ComponentRegistry
                 .Registrations
-                .Select(item => item.Activator.LimitType)
-                .Where(item => Attribute.IsDefined(item, typeof(PrecreationAttribute)))
-                .Select(item => container.Resolve(item))
+                .Where(item => Attribute.IsDefined(item.Activator.LimitType, typeof(PrecreationAttribute)))
+                .Select(item => container.ResolveComponent(new ResolveRequest(item.Services.First(),
+                    new ServiceRegistration(item.ResolvePipeline, item), Enumerable.Empty<Parameter>())))
                 .ToList()
                 .ForEach(item => logger.Information("An object of type {TypeName} was pre-created automatically.", item.GetType().Name));
 
