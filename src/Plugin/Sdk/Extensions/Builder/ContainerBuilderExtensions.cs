@@ -31,13 +31,13 @@ namespace Plugin.Sdk.Extensions.Builder
                     continue;
                 }
 
-                var derivedType = serviceType.BaseType;
+                var baseType = serviceType.BaseType;
 
                 // Only a direct base matching by name counts; such services are single instances
                 // so the cache and change notifications are shared.
-                if (derivedType?.Name.StartsWith("BaseConfigurationService") == true)
+                if (baseType?.Name.StartsWith("BaseConfigurationService") == true)
                 {
-                    builder.RegisterType(serviceType).As(derivedType).SingleInstance();
+                    builder.RegisterType(serviceType).As(baseType).SingleInstance();
                 }
             }
 
