@@ -74,16 +74,13 @@ namespace Plugin.Sdk.Extensions
             using var aes = Aes.Create();
 
             using var decryptor = aes.CreateDecryptor(signKey, iv);
-            string plainText;
 
             using (var msDecrypt = new MemoryStream(cipher))
             using (var csDecrypt = new CryptoStream(msDecrypt, decryptor, CryptoStreamMode.Read))
             using (var srDecrypt = new StreamReader(csDecrypt))
             {
-                plainText = srDecrypt.ReadToEnd();
+                return srDecrypt.ReadToEnd();
             }
-
-            return plainText;
         }
 
         public static bool IndexValid(this object value, int index)
@@ -99,7 +96,7 @@ namespace Plugin.Sdk.Extensions
                 return false;
             }
 
-            return index >= 0 && (((Array)value)?.Length ?? index) > index;
+            return index >= 0 && ((Array)value).Length > index;
         }
 
         /// <summary>
@@ -210,7 +207,6 @@ namespace Plugin.Sdk.Extensions
             var cultureInfoRu = CultureInfo.CreateSpecificCulture("ru-RU");
             // Two-digit years map into 2000–2099, e.g. "01.02.35" gives 2035.
             cultureInfoRu.Calendar.TwoDigitYearMax = 2099;
-            var dateTimeStyles = DateTimeStyles.None;
 
             if (value == null)
             {
@@ -227,7 +223,7 @@ namespace Plugin.Sdk.Extensions
             // Strips trailing separators, so "12.03.2021." parses.
             var stringDateTime = dateTimeString.Trim().TrimEnd(delimiters);
 
-            if (DateTime.TryParse(stringDateTime, cultureInfoRu, dateTimeStyles, out var result))
+            if (DateTime.TryParse(stringDateTime, cultureInfoRu, DateTimeStyles.None, out var result))
             {
                 return result.GetDate(minDate);
             }

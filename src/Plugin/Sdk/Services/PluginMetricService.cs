@@ -25,8 +25,7 @@ namespace Plugin.Sdk.Services
 
         public void ReportEvent(string key)
         {
-            var meta = GetMeta();
-            ReportEvent(key, meta);
+            ReportEvent(key, GetMeta());
         }
         public void ReportEvent<T>(string key, T customData) where T : class
         {
